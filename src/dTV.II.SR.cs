@@ -1,95 +1,95 @@
 internal partial class Module {
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void* malloc(uint size);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void free(void* memory);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_DeleteRawVolumeData(VolRawVolumeData* volume);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe short VOL_GetValueOf3DArraySINT16i(void*** array, int width, int height, int depth, float x, float y, float z);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int VOL_GetSerializedSizeOfRawVolumeData(VolRawVolumeData* volume);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int VOL_SerializeRawVolumeData(VolRawVolumeData* volume, void* destination);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolRawVolumeData* VOL_GetRawVolumeDataFromSerializedData(void* source);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe float VOL_NormalizeVector3D(VolVector3D* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe uint VOL_ThresholdingBySingleFloat32Value(VolRawVolumeData* volume, int channel, float threshold);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe float VOL_InnerProduct3D(VolVector3D* first, VolVector3D* second);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe float VOL_VectorLength3D(VolVector3D* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int VOL_AddNewChannelOfRawVolumeData(VolRawVolumeData* volume, VolRawVolumeData* source, int channel);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int pthread_join(pthread_t_* thread, void** result);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolRawVolumeData* VOL_NewSingleChannelRawVolumeData(VolIntSize3D* size, int voxelUnit, int voxelType);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_DeleteVector3D(VolVector3D* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int VOL_CountForegroundVoxelsOfBinaryVolume(VolRawVolumeData* volume, int channel);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_DeleteMatrix(VolMatrix* matrix);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolMatrix* VOL_Multiply3Matrices(VolMatrix* first, VolMatrix* second, VolMatrix* third);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolMatrix* VOL_GetTransposedMatrix(VolMatrix* matrix);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolMatrix* VOL_NewMatrix(int rows, int columns);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int VOL_ExportRawVolumeData(sbyte* fileName, VolRawVolumeData* volume);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolRawVolumeData* VOL_NewRawVolumeData(VolIntSize4D* size, int* voxelUnits, int* voxelTypes);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void** VOL_New2DArray(int width, int height, int voxelType);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolVector* VOL_NewVector(int length);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_DeleteVector(VolVector* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_Delete2DArray(void** array, int width, int height, int voxelType);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolVector* VOLnumerical_SolveLinearEquations(VolMatrix* matrix, VolVector* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolVector2D* VOL_NewVector2D(float x, float y);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VOL_DeleteVector2D(VolVector2D* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolVector* VOLnumerical_SolveLinearEquationsLU(VolMatrix* matrix, VolVector* vector);
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
+    [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolVector3D* VOL_NewVector3D(float x, float y, float z);
     public static unsafe void VOLdti_SetPropertiesOfDiffusionTensorImageData(VolDtiData* dti_data, int num_DTI_channels, int num_So_channels, float* b_values, VolVector3D* MPG_vectors) {

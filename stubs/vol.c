@@ -1,0 +1,126 @@
+/* Stand-in for the host's native volume library (libvol), built as libvol.so for src/Program.csproj.
+ * It holds only the members that the library calls, laid out as ../shared/DESIGN.md says. The host
+ * is a 32-bit process: every pointer kept inside a structure is 4 bytes, so this file's malloc maps
+ * each block below 2 GiB. */
+#include <errno.h>
+#include <string.h>
+#include <sys/mman.h>
+
+typedef unsigned int ptr32; /* a pointer kept in a 4-byte field */
+#define P(field) ((void *)(unsigned long)(field))
+#define I(pointer) ((ptr32)(unsigned long)(pointer))
+
+/* The low heap: each block is mapped at the next free address from 0x10000000 up, its length in a
+ * 16-byte header so that free can unmap it. */
+static unsigned long next_address = 0x10000000;
+
+static void *heap_alloc(unsigned int size) {
+    unsigned long length = ((unsigned long)size + 16 + 4095) & ~4095UL;
+    for (;;) {
+        unsigned long address = __atomic_fetch_add(&next_address, length, __ATOMIC_RELAXED);
+        if (address + length > 0x80000000UL) return 0;
+        void *block = mmap((void *)address, length, PROT_READ | PROT_WRITE,
+                           MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
+        if (block == MAP_FAILED) {
+            if (errno == EEXIST) continue; /* taken by someone else: try the next address */
+            return 0;
+        }
+        *(unsigned long *)block = length;
+        return (char *)block + 16;
+    }
+}
+
+static void heap_free(void *memory) {
+    if (memory) munmap((char *)memory - 16, *(unsigned long *)((char *)memory - 16));
+}
+
+void *malloc(unsigned int size) { return heap_alloc(size); }
+void free(void *memory) { heap_free(memory); }
+
+/* Bytes of one value of a voxel type: 1 UINT8, 4 SINT16, 6 FLOAT32. */
+static int type_bytes(int type) { return type == 1 ? 1 : type == 4 ? 2 : 4; }
+
+/* A 3D array: plane pointers, then row pointers, then the voxels, in one zero-filled block. */
+static ptr32 *new_3d_array(int width, int height, int depth, int element_bytes) {
+    ptr32 *planes = heap_alloc(depth * 4 + depth * height * 4 + depth * height * width * element_bytes);
+    if (!planes) return 0;
+    ptr32 *rows = planes + depth;
+    char *data = (char *)(rows + depth * height);
+    for (int z = 0; z < depth; z++) {
+        planes[z] = I(rows + z * height);
+        for (int y = 0; y < height; y++) rows[z * height + y] = I(data + (z * height + y) * width * element_bytes);
+    }
+    return planes;
+}
+
+/* VolRawVolumeData: +0 size {width, height, depth, channels}, +4 voxel units, +8 voxel types,
+ * +16 one 3D array per channel. */
+typedef struct { ptr32 size, units, types, reserved, channels; } VolRawVolumeData;
+
+void VOL_DeleteRawVolumeData(VolRawVolumeData *volume) {
+    if (!volume) return;
+    int *size = P(volume->size);
+    ptr32 *channels = P(volume->channels);
+    for (int channel = 0; channels && channel < size[3]; channel++) heap_free(P(channels[channel]));
+    heap_free(channels);
+    heap_free(P(volume->units));
+    heap_free(P(volume->types));
+    heap_free(size);
+    heap_free(volume);
+}
+
+VolRawVolumeData *VOL_NewRawVolumeData(int *size, int *voxelUnits, int *voxelTypes) {
+    VolRawVolumeData *volume = heap_alloc(sizeof(VolRawVolumeData));
+    if (!volume) return 0;
+    int *copy = heap_alloc(16), *units = heap_alloc(size[3] * 4), *types = heap_alloc(size[3] * 4);
+    ptr32 *channels = heap_alloc(size[3] * 4);
+    volume->size = I(copy);
+    volume->units = I(units);
+    volume->types = I(types);
+    volume->channels = I(channels);
+    if (!copy || !units || !types || !channels) {
+        VOL_DeleteRawVolumeData(volume);
+        return 0;
+    }
+    memcpy(copy, size, 16);
+    for (int channel = 0; channel < size[3]; channel++) {
+        units[channel] = voxelUnits[channel];
+        types[channel] = voxelTypes[channel];
+        channels[channel] = I(new_3d_array(size[0] * voxelUnits[channel], size[1], size[2], type_bytes(voxelTypes[channel])));
+        if (!channels[channel]) {
+            VOL_DeleteRawVolumeData(volume);
+            return 0;
+        }
+    }
+    return volume;
+}
+
+/* Trilinear interpolation, each coordinate clamped to [0, size - 1], rounded to the nearest short. */
+short VOL_GetValueOf3DArraySINT16i(ptr32 *array, int width, int height, int depth, float x, float y, float z) {
+    float at[3] = {x, y, z}, part[3];
+    int size[3] = {width, height, depth}, low[3], high[3];
+    for (int axis = 0; axis < 3; axis++) {
+        float value = at[axis] < 0 ? 0 : at[axis] > size[axis] - 1 ? size[axis] - 1 : at[axis];
+        low[axis] = (int)value;
+        high[axis] = low[axis] + 1 < size[axis] ? low[axis] + 1 : low[axis];
+        part[axis] = value - low[axis];
+    }
+    float sum = 0;
+    for (int corner = 0; corner < 8; corner++) {
+        int cx = corner & 1, cy = corner >> 1 & 1, cz = corner >> 2;
+        float weight = (cx ? part[0] : 1 - part[0]) * (cy ? part[1] : 1 - part[1]) * (cz ? part[2] : 1 - part[2]);
+        ptr32 *rows = P(array[cz ? high[2] : low[2]]);
+        short *row = P(rows[cy ? high[1] : low[1]]);
+        sum += weight * row[cx ? high[0] : low[0]];
+    }
+    return (short)(sum < 0 ? sum - 0.5f : sum + 0.5f);
+}
+
+/* 16 bytes of size, 8 per channel (unit and type), then every channel's voxels. */
+int VOL_GetSerializedSizeOfRawVolumeData(VolRawVolumeData *volume) {
+    int *size = P(volume->size), *units = P(volume->units), *types = P(volume->types);
+    int bytes = 16;
+    for (int channel = 0; channel < size[3]; channel++)
+        bytes += 8 + size[0] * size[1] * size[2] * units[channel] * type_bytes(types[channel]);
+    return bytes;
+}
