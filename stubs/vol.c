@@ -124,3 +124,92 @@ int VOL_GetSerializedSizeOfRawVolumeData(VolRawVolumeData *volume) {
         bytes += 8 + size[0] * size[1] * size[2] * units[channel] * type_bytes(types[channel]);
     return bytes;
 }
+
+/* A 2D array: row pointers, then the elements, in one zero-filled block. */
+ptr32 *VOL_New2DArray(int width, int height, int voxelType) {
+    int bytes = type_bytes(voxelType);
+    ptr32 *rows = heap_alloc(height * 4 + height * width * bytes);
+    for (int y = 0; rows && y < height; y++) rows[y] = I((char *)(rows + height) + y * width * bytes);
+    return rows;
+}
+
+void VOL_Delete2DArray(ptr32 *array, int width, int height, int voxelType) { heap_free(array); }
+
+/* VolMatrix: +0 rows, +4 columns, +8 row-major data. VolVector: +0 length, +4 data. The data
+ * follows the header in the same zero-filled block. */
+typedef struct { int rows, columns; ptr32 data; } VolMatrix;
+typedef struct { int length; ptr32 data; } VolVector;
+
+VolMatrix *VOL_NewMatrix(int rows, int columns) {
+    VolMatrix *matrix = heap_alloc(sizeof(VolMatrix) + rows * columns * 4);
+    if (!matrix) return 0;
+    matrix->rows = rows;
+    matrix->columns = columns;
+    matrix->data = I(matrix + 1);
+    return matrix;
+}
+
+void VOL_DeleteMatrix(VolMatrix *matrix) { heap_free(matrix); }
+
+VolVector *VOL_NewVector(int length) {
+    VolVector *vector = heap_alloc(sizeof(VolVector) + length * 4);
+    if (!vector) return 0;
+    vector->length = length;
+    vector->data = I(vector + 1);
+    return vector;
+}
+
+void VOL_DeleteVector(VolVector *vector) { heap_free(vector); }
+
+VolMatrix *VOL_GetTransposedMatrix(VolMatrix *matrix) {
+    VolMatrix *result = VOL_NewMatrix(matrix->columns, matrix->rows);
+    if (!result) return 0;
+    float *from = P(matrix->data), *to = P(result->data);
+    for (int row = 0; row < matrix->rows; row++)
+        for (int column = 0; column < matrix->columns; column++) to[column * matrix->rows + row] = from[row * matrix->columns + column];
+    return result;
+}
+
+static VolMatrix *multiply(VolMatrix *first, VolMatrix *second) {
+    if (!first || !second || first->columns != second->rows) return 0;
+    VolMatrix *result = VOL_NewMatrix(first->rows, second->columns);
+    if (!result) return 0;
+    float *a = P(first->data), *b = P(second->data), *product = P(result->data);
+    for (int row = 0; row < result->rows; row++)
+        for (int column = 0; column < result->columns; column++) {
+            double sum = 0;
+            for (int k = 0; k < first->columns; k++) sum += (double)a[row * first->columns + k] * b[k * second->columns + column];
+            product[row * result->columns + column] = (float)sum;
+        }
+    return result;
+}
+
+VolMatrix *VOL_Multiply3Matrices(VolMatrix *first, VolMatrix *second, VolMatrix *third) {
+    VolMatrix *product = multiply(first, second), *result = multiply(product, third);
+    heap_free(product);
+    return result;
+}
+
+void sgesv_(int *n, int *nrhs, float *a, int *lda, int *ipiv, float *b, int *ldb, int *info);
+
+/* LAPACK's sgesv on copies; NULL when the shapes do not fit or the system is singular. */
+VolVector *VOLnumerical_SolveLinearEquationsLU(VolMatrix *matrix, VolVector *vector) {
+    int n = matrix->rows, one = 1, info = 1;
+    if (matrix->columns != n || vector->length != n) return 0;
+    VolVector *solution = VOL_NewVector(n);
+    float *a = heap_alloc(n * n * 4), *data = P(matrix->data);
+    int *pivots = heap_alloc(n * 4);
+    if (solution && a && pivots) {
+        for (int row = 0; row < n; row++)
+            for (int column = 0; column < n; column++) a[column * n + row] = data[row * n + column]; /* LAPACK is column-major */
+        memcpy(P(solution->data), P(vector->data), n * 4);
+        sgesv_(&n, &one, a, &n, pivots, P(solution->data), &n, &info);
+    }
+    heap_free(a);
+    heap_free(pivots);
+    if (info != 0) {
+        heap_free(solution);
+        return 0;
+    }
+    return solution;
+}
