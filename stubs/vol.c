@@ -213,3 +213,8 @@ VolVector *VOLnumerical_SolveLinearEquationsLU(VolMatrix *matrix, VolVector *vec
     }
     return solution;
 }
+
+VolRawVolumeData *VOL_NewSingleChannelRawVolumeData(int *size, int voxelUnit, int voxelType) {
+    int size4[4] = {size[0], size[1], size[2], 1};
+    return VOL_NewRawVolumeData(size4, &voxelUnit, &voxelType);
+}
