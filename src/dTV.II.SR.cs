@@ -40,6 +40,9 @@ internal partial class Module {
     public static extern unsafe int pthread_join(pthread_t_* thread, void** result);
     [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
+    public static extern unsafe int pthread_create(pthread_t_** thread, void* attributes, delegate* unmanaged<void*, void*> start, void* arg);
+    [System.Runtime.InteropServices.DllImport("vol")]
+    [System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe VolRawVolumeData* VOL_NewSingleChannelRawVolumeData(VolIntSize3D* size, int voxelUnit, int voxelType);
     [System.Runtime.InteropServices.DllImport("vol")]
     [System.Security.SuppressUnmanagedCodeSecurityAttribute]
@@ -344,6 +347,7 @@ internal partial class Module {
     /// Matches the thread-start signature expected by pthread. The arg must be a VolRbfSolution3D,
     /// which is solved in place, and the return value is always null.
     /// </summary>
+    [System.Runtime.InteropServices.UnmanagedCallersOnly]
     public static unsafe void* RbfReconstructionThread(void* arg) {
         VOLrbf_RbfReconstruction3D((VolRbfSolution3D*)arg);
         return null;
