@@ -201,8 +201,13 @@ internal partial class Module {
         for (int offset = 4; offset <= 24; offset += 4) {
             void* array = malloc(arraySize);
             *(int*)((nint)buffer + offset) = (int)array;
-            // Returns null as soon as any one of the six arrays cannot be allocated.
+            // Returns null as soon as any one of the six arrays cannot be allocated, after freeing
+            // the arrays already allocated and the buffer.
             if (array == null) {
+                for (int prior = 4; prior < offset; prior += 4) {
+                    free((void*)*(int*)((nint)buffer + prior));
+                }
+                free((void*)buffer);
                 return null;
             }
         }
@@ -242,12 +247,13 @@ internal partial class Module {
             }
         }
         // If any of the four allocations fails, all four are released together rather than keeping
-        // a partial set.
+        // a partial set, and their pointers are cleared so that the delete routine skips them.
         if (failed != 0) {
             for (int mark = 0; mark < 4; mark++) {
                 void* nodeMark = (void*)*(int*)((nint)TLBdata + 36 + mark * 4);
                 if (nodeMark != null) {
                     free(nodeMark);
+                    *(int*)((nint)TLBdata + 36 + mark * 4) = 0;
                 }
             }
         }
