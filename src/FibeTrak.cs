@@ -26,7 +26,7 @@ internal partial class Module {
         float* node = stackalloc float[6];
         while (*(short*)TLBdata < *(short*)((nint)TLBdata + 2)) {
             // Without limits only the volume's edges stop the line.
-            if ((dt_limits == null ? check_if_within_volume((VolVector3D*)position, volume) : precheck_by_pos_and_So((VolVector3D*)position, volume, dt_limits)) != 0) {
+            if ((dt_limits == null ? check_if_out_of_volume((VolVector3D*)position, volume) : precheck_by_pos_and_So((VolVector3D*)position, volume, dt_limits)) != 0) {
                 break;
             }
             if (interpolator != null) {
@@ -80,7 +80,7 @@ internal partial class Module {
         free(pairs);
         free(FTBdata);
     }
-    public static unsafe int check_if_within_volume(VolVector3D* position, VolRawVolumeData* volume) {
+    public static unsafe int check_if_out_of_volume(VolVector3D* position, VolRawVolumeData* volume) {
         // 1 when the position lies outside [0, size - 1] on any axis: the caller stops on nonzero.
         int* size = (int*)*(int*)volume;
         for (int axis = 0; axis < 3; axis++) {

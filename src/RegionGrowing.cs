@@ -1,8 +1,8 @@
 internal partial class Module {
-    public static unsafe void fa(VolRawVolumeData* volume, VolDtiRegionGrowingContext* rg_context) {
+    public static unsafe void grow_region_by_value(VolRawVolumeData* volume, VolDtiRegionGrowingContext* rg_context) {
         grow_region(volume, null, null, rg_context);
     }
-    public static unsafe void ez(VolDtiData* dti_data, VolDtiRegionGrowingContext* rg_context) {
+    public static unsafe void grow_region_by_FA(VolDtiData* dti_data, VolDtiRegionGrowingContext* rg_context) {
         VolDiffusionTensorData* DTdata = VOLdti_NewDiffusionTensorData(dti_data);
         // Without accepted properties there is no tensor to grow on.
         if (DTdata == null) {

@@ -175,10 +175,10 @@ internal partial class Module {
         int method = *(int*)rg_context;
         if (method != 345) {
             if (method == 654) {
-                ez(dti_data, rg_context);
+                grow_region_by_FA(dti_data, rg_context);
             }
         } else {
-            fa((VolRawVolumeData*)*(int*)dti_data, rg_context);
+            grow_region_by_value((VolRawVolumeData*)*(int*)dti_data, rg_context);
         }
     }
     public static unsafe uint VOLdti_GetSerializedSizeOfRegionGrowingContextCore(VolDtiRegionGrowingContext* rg_context) {
@@ -300,7 +300,7 @@ internal partial class Module {
     }
     public static unsafe int precheck_by_pos_and_So(VolVector3D* position, VolRawVolumeData* volume, VolDiffusionTensorLimits* dt_limits) {
         // A nonzero result from the volume check stops tracing before any So sample is taken.
-        if (check_if_within_volume(position, volume) != 0) {
+        if (check_if_out_of_volume(position, volume) != 0) {
             return 1;
         }
         int result;
