@@ -303,13 +303,10 @@ internal partial class Module {
         if (check_if_out_of_volume(position, volume) != 0) {
             return 1;
         }
-        int result;
-        if (precheck_by_So(position, volume, dt_limits) == 0) {
-            result = 0;
-        } else {
-            result = 1;
+        if (precheck_by_So(position, volume, dt_limits) != 0) {
+            return 1;
         }
-        return result;
+        return 0;
     }
     public static unsafe int check_if_stop_by_FA_min(VolDiffusionTensorData* DTdata, VolDiffusionTensorLimits* dt_limits) {
         if (VOLdti_GetFA(DTdata) < *(float*)((nint)dt_limits + 4)) {
@@ -379,22 +376,19 @@ internal partial class Module {
         return a * a;
     }
     public static float Hypotenuse(float a, float b) {
-        float absA = (float)System.Math.Abs((double)a);
-        float absB = (float)System.Math.Abs((double)b);
+        float absA = System.Math.Abs(a);
+        float absB = System.Math.Abs(b);
         // Dividing by the larger magnitude keeps the squared term at or below 1, which avoids
         // overflow for large inputs. For example, with 3 and 4 the result is 4 * sqrt(1 + 0.5625)
         // = 5.
         if (absA > absB) {
             return (float)(System.Math.Sqrt(SQR(absB / absA) + 1d) * absA);
         }
-        double result;
         // When both inputs are zero the result is 0, which avoids a 0/0.
         if (absB == 0d) {
-            result = 0d;
-        } else {
-            result = System.Math.Sqrt(SQR(absA / absB) + 1d) * absB;
+            return 0f;
         }
-        return (float)result;
+        return (float)(System.Math.Sqrt(SQR(absA / absB) + 1d) * absB);
     }
     public static unsafe void VOLdti_DeleteDiffusionTensorData(VolDiffusionTensorData* DTdata) {
         // The inner 4x4 array, the matrix and the vector are released before the block that holds
@@ -446,8 +440,7 @@ internal partial class Module {
         // sum of squares gives 2/3. Multiplying sqrt(2/3) by sqrt(1.5) gives FA = 1. If all
         // eigenvalues are zero the result is NaN.
         float sumOfSquares = lambda3 * lambda3 + lambda2 * lambda2 + lambda1 * lambda1;
-        double meanValue = mean;
-        return (float)(System.Math.Sqrt((sumOfSquares - (double)mean * (double)sum * 2d + meanValue * meanValue * 3d) / sumOfSquares) * System.Math.Sqrt(1.5));
+        return (float)(System.Math.Sqrt((sumOfSquares - (double)mean * sum * 2d + (double)mean * mean * 3d) / sumOfSquares) * System.Math.Sqrt(1.5));
     }
     public static unsafe float VOLdti_GetADC(VolDiffusionTensorData* DTdata) {
         // ADC is the mean of the three eigenvalues.
