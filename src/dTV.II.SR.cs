@@ -207,7 +207,7 @@ internal partial class Module {
                 for (int prior = 4; prior < offset; prior += 4) {
                     free((void*)*(int*)((nint)buffer + prior));
                 }
-                free((void*)buffer);
+                free(buffer);
                 return null;
             }
         }
@@ -232,7 +232,7 @@ internal partial class Module {
                 free(nodeMark);
             }
         }
-        free((void*)TLBdata);
+        free(TLBdata);
     }
     public static unsafe void add_node_mark_to_trakline_buffer(VolTrakLineBuffer* TLBdata) {
         int failed = 0;
@@ -282,7 +282,7 @@ internal partial class Module {
         if (backward != null) {
             delete_trakline_buffer(backward);
         }
-        free((void*)TLPdata);
+        free(TLPdata);
     }
     public static unsafe int check_if_stop_by_So_min(short So, VolDiffusionTensorLimits* dt_limits) {
         // The short So value is compared with float limits: the minimum at offset 36 and the
@@ -396,7 +396,7 @@ internal partial class Module {
         VOL_Delete2DArray((void**)*(int*)DTdata, 4, 4, 6);
         VOL_DeleteMatrix((VolMatrix*)*(int*)((nint)DTdata + 52));
         VOL_DeleteVector((VolVector*)*(int*)((nint)DTdata + 56));
-        free((void*)DTdata);
+        free(DTdata);
     }
     public static unsafe int VOLdti_CheckDiffusionTensorIsValid(VolDiffusionTensorData* DTdata) {
         // All three eigenvalues must be strictly positive. A NaN FA fails both range comparisons
