@@ -150,7 +150,7 @@ internal partial class Module {
         int numSoChannels = *(int*)((nint)dti_data + 8);
         double soSum = 0d;
         for (int channel = 0; channel < numSoChannels; channel++) {
-            soSum = VOL_GetValueOf3DArraySINT16i((void***)channels[channel], width, height, depth, x, y, z) + soSum;
+            soSum += VOL_GetValueOf3DArraySINT16i((void***)channels[channel], width, height, depth, x, y, z);
         }
         double dwiValue = VOL_GetValueOf3DArraySINT16i((void***)channels[ch_id], width, height, depth, x, y, z);
         // Returns -ln(S / mean So) / b for channel ch_id. For example, an So mean of 1000, a
